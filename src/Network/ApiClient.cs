@@ -211,7 +211,7 @@ public sealed class ApiClient {
             highlight_pre_tag = "<b>",
             highlight_post_tag = "</b>",
         });
-        using var request = new HttpRequestMessage(HttpMethod.Post, SuggestEndpoint) {
+        using var request = new HttpRequestMessage(HttpMethod.Post, GalmeZo.Store.AppSettings.Shared.SuggestUrl) {
             Content = new StringContent(body, Encoding.UTF8, "application/json")
         };
         using var response = await SendAsync(request, ct);
@@ -295,7 +295,7 @@ public sealed class ApiClient {
         return msg;
     }
 
-    public async Task<TorrentRes> ResAsync(string did, int index, int type, CancellationToken ct = default) {
+    public async Task<TorrentRes> ResAsync(string did, int index, uint type = 0, CancellationToken ct = default) {
         var q = new Dictionary<string, string> { ["did"] = did, ["n"] = index.ToString(), ["type"] = type.ToString() };
         var r = await GetAsync<TorrentRes>("api/res", q, ct: ct);
         // Removal runs only after GetAsync succeeds, so a failed request leaves the cache
@@ -396,7 +396,7 @@ public sealed class ApiClient {
         return r.Data;
     }
 
-    public async Task<MessageData> MessagesAsync(string tab, string type, int page, CancellationToken ct = default) {
+    public async Task<MessageData> MessagesAsync(string tab, string type, int page = 1, CancellationToken ct = default) {
         var r = await GetAsync<MessageData>("api/messages", new() { ["tab"] = tab, ["type"] = type, ["page"] = page.ToString() }, ct: ct);
         return r.Data;
     }

@@ -270,3 +270,164 @@ public sealed class MessageView : UserControl
     private static Control Sub(string text) => new TextBlock { Text = text, FontSize = 11.5, TextWrapping = TextWrapping.Wrap }
         .Dyn(TextBlock.ForegroundProperty, "textFaint");
 }
+
+/// <summary>社区：分类筛选 + 分页的帖子列表，点开看正文和回复，可点赞。</summary>
+public sealed class CommunityView : UserControl
+{
+    /// <summary>"" means all; the others are sent as-is and match the posts' Category values.</summary>
+    private static readonly string[] Filters = { "", "求片", "讨论", "公告" };
+    private readonly ContentControl _body = new();
+    private string _filter = "";
+    private int _page = 1;
+
+    public CommunityView() { _body.Content = Ui.Loading("加载中…"); Content = _body; }
+
+    public async Task LoadAsync()
+    {
+        _body.Content = Ui.Loading("加载中…");
+        try
+        {
+            var (posts, meta) = await ApiClient.Shared.BbsListAsync(_filter, _page);
+            var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            foreach (var filter in Filters)
+            {
+                var value = filter;
+                chips.Children.Add(Ui.Chip(L10nFns.L(value == "" ? "全部" : value), _filter == value, () =>
+                {
+                    if (_filter == value) return;
+                    _filter = value;
+                    _page = 1;
+                    _ = LoadAsync();
+                }));
+            }
+            var list = new StackPanel { Spacing = 10 };
+            foreach (var post in posts) list.Children.Add(Row(post));
+            if (posts.Count == 0) list.Children.Add(Ui.Empty(L10nFns.L("还没有帖子")));
+            _body.Content = Scroll(new StackPanel
+            {
+                Spacing = 12,
+                Children =
+                {
+                    Ui.SectionHeader(L10nFns.L("社区")),
+                    chips,
+                    list,
+                    new Pager(meta, _page, p => { _page = p; _ = LoadAsync(); }),
+                },
+            });
+        }
+        catch (Exception ex) { _body.Content = Ui.Error(ex.Message, () => _ = LoadAsync()); }
+    }
+
+    private Control Row(BbsPost post)
+    {
+        var card = Card(new StackPanel
+        {
+            Spacing = 6,
+            Children =
+            {
+                new TextBlock { Text = post.Title, FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap }
+                    .Dyn(TextBlock.ForegroundProperty, "text"),
+                Sub(Info(post) + "  ·  👍 " + post.Likes + "  ·  " + L10nFns.L("回复") + " " + post.ReplyCount),
+            },
+        });
+        card.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
+        Ui.Hover(card, "surface2");
+        card.PointerPressed += (_, _) => _ = OpenAsync(post.Did);
+        return card;
+    }
+
+    private async Task OpenAsync(string did)
+    {
+        _body.Content = Ui.Loading("加载中…");
+        try
+        {
+            var post = await ApiClient.Shared.BbsItemAsync(did);
+            var content = new StackPanel { Spacing = 8 };
+            foreach (var (kind, text) in Html.Segments(post.Content))
+            {
+                if (kind == Html.SegmentKind.Image)
+                    content.Children.Add(new AsyncImage { Url = text, Natural = true, HorizontalAlignment = HorizontalAlignment.Left });
+                else
+                    content.Children.Add(new TextBlock { Text = text, FontSize = 14, LineHeight = 24, TextWrapping = TextWrapping.Wrap }
+                        .Dyn(TextBlock.ForegroundProperty, "text"));
+            }
+
+            var error = new TextBlock { FontSize = 12, IsVisible = false, VerticalAlignment = VerticalAlignment.Center }
+                .Dyn(TextBlock.ForegroundProperty, "error");
+            Button like = null!;
+            like = Ui.Button(LikeText(post), () => _ = LikeAsync(did, post, like, error));
+
+            var back = Ui.Button(L10nFns.L("返回列表"), () => _ = LoadAsync());
+            back.HorizontalAlignment = HorizontalAlignment.Left;
+            var page = new StackPanel
+            {
+                Spacing = 12,
+                Children =
+                {
+                    back,
+                    Ui.SectionHeader(post.Title),
+                    Sub(Info(post)),
+                    Card(content),
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { like, error } },
+                    Ui.SectionHeader(L10nFns.L("回复") + " (" + post.Replies.Count + ")"),
+                },
+            };
+            if (post.Replies.Count == 0) page.Children.Add(Sub(L10nFns.L("还没有回复")));
+            foreach (var reply in post.Replies)
+            {
+                page.Children.Add(Card(new StackPanel
+                {
+                    Spacing = 6,
+                    Children =
+                    {
+                        Sub(reply.Nickname + "  ·  " + Ui.DateText(reply.Created, "yyyy-MM-dd HH:mm")),
+                        new TextBlock { Text = Html.PlainText(reply.Content), FontSize = 13, TextWrapping = TextWrapping.Wrap }
+                            .Dyn(TextBlock.ForegroundProperty, "text"),
+                    },
+                }));
+            }
+            _body.Content = Scroll(page);
+        }
+        catch (Exception ex) { _body.Content = Ui.Error(ex.Message, () => _ = OpenAsync(did)); }
+    }
+
+    private async Task LikeAsync(string did, BbsPost post, Button like, TextBlock error)
+    {
+        if (!await LoginGate.EnsureAsync(this)) return;
+        try
+        {
+            var result = await ApiClient.Shared.BbsLikeAsync(did, post.Liked ? "unlike" : "like");
+            post.Likes = result.Likes;
+            post.Liked = result.Liked;
+            ((TextBlock)like.Content!).Text = LikeText(post);
+            error.IsVisible = false;
+        }
+        catch (Exception ex)
+        {
+            error.Text = L10nFns.L("点赞失败：") + ex.Message;
+            error.IsVisible = true;
+        }
+    }
+
+    private static string LikeText(BbsPost post) => "👍 " + post.Likes + (post.Liked ? " " + L10nFns.L("已赞") : "");
+
+    private static string Info(BbsPost post) =>
+        L10nFns.L(post.Category) + "  ·  " + post.Nickname + "  ·  " + Ui.DateText(post.Created, "yyyy-MM-dd HH:mm");
+
+    private static Control Scroll(Control content) => new ScrollViewer
+    {
+        HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+        Content = new Border { Margin = new Thickness(24), Child = content },
+    };
+
+    private static Border Card(Control body) => new Border
+    {
+        Padding = new Thickness(14),
+        CornerRadius = new CornerRadius(10),
+        BorderThickness = new Thickness(1),
+        Child = body,
+    }.Dyn(Border.BackgroundProperty, "surface").Dyn(Border.BorderBrushProperty, "borderSoft");
+
+    private static Control Sub(string text) => new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap }
+        .Dyn(TextBlock.ForegroundProperty, "textFaint");
+}

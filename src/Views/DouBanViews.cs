@@ -58,7 +58,7 @@ public abstract class GridPage : UserControl
     /// <summary>
     /// page is 1-based. It returns the items together with the paging metadata that Pager needs.
     /// </summary>
-    protected abstract Task<(List<Item>, Meta)> FetchAsync(int page);
+    protected abstract Task<(List<Item>, Meta?)> FetchAsync(int page);
 
     /// <summary>返回到第一页并载入。</summary>
     public Task ReloadAsync()
@@ -91,7 +91,7 @@ public abstract class GridPage : UserControl
         }
     }
 
-    private void Render(List<Item> items, Meta meta)
+    private void Render(List<Item> items, Meta? meta)
     {
         // An empty list shows only the empty text, with no explanation line and no pager.
         if (items.Count == 0)
@@ -137,7 +137,7 @@ public sealed class SearchView : GridPage
 
     protected override string EmptyText => L10nFns.L("没有找到「" + _query + "」相关的资源");
 
-    protected override async Task<(List<Item>, Meta)> FetchAsync(int page)
+    protected override async Task<(List<Item>, Meta?)> FetchAsync(int page)
     {
         var (items, meta) = await ApiClient.Shared.SearchAsync(_query, page);
         // Only items without a badge get one, so a badge already set by the data is kept.
@@ -156,6 +156,6 @@ public sealed class Top250View : GridPage
 
     protected override string EmptyText => L10nFns.L("榜单暂时取不到");
 
-    protected override async Task<(List<Item>, Meta)> FetchAsync(int page)
+    protected override async Task<(List<Item>, Meta?)> FetchAsync(int page)
         => await ApiClient.Shared.Top250Async(page);
 }

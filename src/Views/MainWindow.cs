@@ -878,7 +878,7 @@ public sealed class MainWindow : Window
         else
         {
             // 首页不强制刷新，与导航并行加载
-            await Task.WhenAll(LoadNavAsync(), _home.LoadAsync(force: false));
+            await Task.WhenAll(LoadNavAsync(), _home.LoadAsync(silent: false));
             Telemetry.Shared.HeartbeatAsync();               // 启动心跳
             if (Environment.GetEnvironmentVariable("IXNETIA_FS") != null)
             {
@@ -992,7 +992,7 @@ public sealed class MainWindow : Window
         if (name == "首页" || name == L10nFns.L("首页"))
         {
             NavigateRoot(_home);
-            _home.LoadAsync(force: true);   // 每次进首页都强制刷新
+            _home.LoadAsync(silent: true);   // 每次进首页都强制刷新
             return;
         }
         if (name == "Top250")
@@ -1007,6 +1007,13 @@ public sealed class MainWindow : Window
             var ranking = new RankingView(OnSelect);
             NavigateRoot(ranking);
             ranking.LoadAsync();
+            return;
+        }
+        if (IsCommunity(item))
+        {
+            var community = new CommunityView();
+            NavigateRoot(community);
+            community.LoadAsync();
             return;
         }
         if (item.External && !string.IsNullOrEmpty(item.Url))

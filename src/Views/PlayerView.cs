@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GalmeZo.Models;
@@ -14,7 +15,7 @@ namespace GalmeZo.Views;
 
 public sealed class PlayerView : UserControl
 {
-    private const string SiteUrl = "https://www.ixnetia.net/";
+    private static string SiteUrl => Store.AppSettings.Shared.BaseUrl.TrimEnd('/') + "/";
 
     /// <summary>页面解码能力探测，结果以 codec 消息回报。</summary>
     private const string CodecCheckScript = @";(function () {
@@ -228,7 +229,7 @@ public sealed class PlayerView : UserControl
         {
             // 拦截 requestmpd，播放授权改由客户端提供
             web.AddWebResourceRequestedFilter(
-                "https://www.ixnetia.net/user/requestmpd*", CoreWebView2WebResourceContext.Script);
+                SiteUrl + "user/requestmpd*", CoreWebView2WebResourceContext.Script);
             web.WebResourceRequested += OnRequestMpd;
         }
         catch (Exception ex)
@@ -424,7 +425,7 @@ public sealed class PlayerView : UserControl
     /// player's own page would be routed away and cancelled.
     /// </summary>
     private static bool IsPlayPage(string? uri) =>
-        uri is not null && uri.StartsWith("https://www.ixnetia.net/play/", StringComparison.OrdinalIgnoreCase);
+        uri is not null && uri.StartsWith(SiteUrl + "play/", StringComparison.OrdinalIgnoreCase);
 
     private void Route(string? uri)
     {

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 
 using Avalonia.Layout;
 
@@ -47,7 +48,7 @@ namespace GalmeZo.Views
 
 
 
-        public TorrentCard(string did, Torrent torrent, Action<string, Torrent> onDownload)
+        public TorrentCard(string did, Torrent torrent, Action<string, Torrent>? onDownload)
 
         {
 

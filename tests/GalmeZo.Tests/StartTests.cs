@@ -1,0 +1,26 @@
+using Avalonia.Headless.XUnit;
+using GalmeZo.Network;
+using GalmeZo.Views;
+using Xunit;
+
+namespace GalmeZo.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public async Task Start_without_a_server_shows_home_nav_and_the_load_error()
+    {
+        var saved = ApiClient.Shared.BaseUrl;
+        ApiClient.Shared.BaseUrl = "http://127.0.0.1:9/";
+        try
+        {
+            var window = new MainWindow();
+            window.Show();
+            await window.StartAsync();
+            Assert.True(Probe.Shows(window, "首页"));
+            Assert.True(Probe.Shows(window, "加载失败："));
+            window.Close();
+        }
+        finally { ApiClient.Shared.BaseUrl = saved; }
+    }
+}

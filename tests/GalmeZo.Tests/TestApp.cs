@@ -1,0 +1,24 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GalmeZo.Tests.TestApp))]
+
+namespace GalmeZo.Tests;
+
+/// <summary>Headless Avalonia for the tests, with config and cache folders of the tests' own.</summary>
+public static class TestApp
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "galmezo-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Root, "cache"));
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+}
