@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(GalmeZo.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GalmeZo.Tests;
 
