@@ -119,7 +119,10 @@ public sealed class MainWindow : Window
             if (e.Source is Visual src && (Inside(src, _suggestPanel) || Inside(src, _searchBox))) return;
             _suggestPanel.IsVisible = false;
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
-        AuthStore.Shared.Changed += () => BuildAccountBar();
+        Action onAuth = () => BuildAccountBar();
+        AuthStore.Shared.Changed += onAuth;
+        // A closed window (one replaced by a language switch) stops following the account and the day.
+        Closed += (_, _) => { AuthStore.Shared.Changed -= onAuth; _dayWatch.Stop(); };
         _dayWatch.Tick += (_, _) =>
         {
             // MinValue means "never loaded", so nothing is reset until a status has been fetched
@@ -491,10 +494,10 @@ public sealed class MainWindow : Window
             // because the sign call's result is used here only for the gold amount.
             _signStatus = new SignStatus { Signed = true, Days = _signStatus?.Days ?? 1 };
             _signDay = DateTime.Today;
-            await AuthStore.Shared.RefreshAsync();      // 金币刷新
             // The result text stays up for 2 seconds before BuildAccountBar rebuilds the bar and
             // replaces this label.
             await Task.Delay(2000);
+            await AuthStore.Shared.RefreshAsync();      // 金币刷新
             BuildAccountBar();                          // 切成灰字
         }
         catch (Exception e)

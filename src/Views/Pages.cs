@@ -252,8 +252,9 @@ public sealed class VipExchangeView : UserControl
             // computed locally.
             var result = await ApiClient.Shared.ExchangeVipAsync(cost);
             Message(L10nFns.L($"兑换成功：{months} 个月，会员有效期至 {Ui.DateText(result.VipExpired, "yyyy-MM-dd")}，剩余 {result.Gold} BT币"));
-            // This runs only on success, so the owner can refresh state that depends on the new
-            // balance.
+            // This runs only on success, after the store is refreshed, so the owner can rebuild
+            // what depends on the new balance and expiry.
+            await AuthStore.Shared.RefreshAsync();
             _onExchanged();
         }
         catch (Exception ex) { Message(ex.Message); }

@@ -580,9 +580,11 @@ public sealed class SignButton : UserControl
             // A zero or negative Gold in the result is read as "already signed today", not as a
             // failure.
             Render(result.Gold > 0 ? L10nFns.L($"签到成功，+{result.Gold} BT币") : L10nFns.L("今天已经签过了"));
-            // Signing changes the coin balance, so the parent rebuilds the account panel. That
+            // Signing changes the coin balance, so the store is refreshed and the parent rebuilds the
+            // account panel. That
             // rebuild creates a fresh SignButton, which reloads its status from the server and
             // drops the message rendered above.
+            await AuthStore.Shared.RefreshAsync();
             _onSigned();
         }
         catch (Exception ex)
