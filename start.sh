@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Starts the site stand-in (stubs/site) on 127.0.0.1 and then GalmeZo pointed at it, with its
-# settings and caches in .run/ instead of the user's folders. Arguments go to the program.
+# settings, data (player.log, web view storage) and caches in .run/ instead of the user's folders.
+# Arguments go to the program.
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${PORT:-5080}
 SITE=http://127.0.0.1:$PORT
-export XDG_CONFIG_HOME=$PWD/.run/config XDG_CACHE_HOME=$PWD/.run/cache
+export XDG_CONFIG_HOME=$PWD/.run/config XDG_DATA_HOME=$PWD/.run/data XDG_CACHE_HOME=$PWD/.run/cache
 mkdir -p .run
 dotnet build -v q -nologo stubs/site/Site.csproj >/dev/null
 dotnet build -v q -nologo src/GalmeZo.csproj >/dev/null

@@ -327,7 +327,7 @@ public sealed class CommunityView : UserControl
             {
                 new TextBlock { Text = post.Title, FontSize = 14, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap }
                     .Dyn(TextBlock.ForegroundProperty, "text"),
-                Sub(Info(post) + "  ·  👍 " + post.Likes + "  ·  " + L10nFns.L("回复") + " " + post.ReplyCount),
+                Sub(Info(post) + "  ·  " + L10nFns.L("赞") + " " + post.Likes + "  ·  " + L10nFns.L("回复") + " " + post.ReplyCount),
             },
         });
         card.Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand);
@@ -409,7 +409,7 @@ public sealed class CommunityView : UserControl
         }
     }
 
-    private static string LikeText(BbsPost post) => "👍 " + post.Likes + (post.Liked ? " " + L10nFns.L("已赞") : "");
+    private static string LikeText(BbsPost post) => L10nFns.L(post.Liked ? "已赞" : "赞") + " " + post.Likes;
 
     private static string Info(BbsPost post) =>
         L10nFns.L(post.Category) + "  ·  " + post.Nickname + "  ·  " + Ui.DateText(post.Created, "yyyy-MM-dd HH:mm");

@@ -365,6 +365,8 @@ public sealed class PlayerView : UserControl
         post({{ type: 'fullscreen', on: on }});
         syncIcon();
     }}
+    // 客户端每次切换全屏都同步过来，页面的全屏按钮和图标跟着对上
+    window.ixnetiaSetFull = function (on) {{ isFull = on; syncIcon(); }};
 
     document.addEventListener('click', function (e) {{
         const node = e.target;
@@ -385,13 +387,14 @@ public sealed class PlayerView : UserControl
         }}
     }}, true);
 
-    // 全屏时 Esc 退出。此时键盘焦点在页面里，客户端那边收不到按键
+    // F11、Esc 转给客户端照它的全屏状态处理。此时键盘焦点在页面里，客户端那边收不到按键
     document.addEventListener('keydown', function (e) {{
-        if (e.key === 'Escape' && isFull) {{
+        if (e.key !== 'F11' && e.key !== 'Escape') return;
+        if (e.key === 'F11' || isFull) {{
             e.preventDefault();
             e.stopImmediatePropagation();
-            setFull(false);
         }}
+        post({{ type: 'key', key: e.key }});
     }}, true);
 
     // 双击画面切全屏，和网页端一个习惯
@@ -506,6 +509,12 @@ public sealed class PlayerView : UserControl
                     (type == "log" && root.TryGetProperty("text", out var t) ? t.GetString() : raw));
                 return;
             }
+            if (type == "key")
+            {
+                var f11 = root.GetProperty("key").GetString() == "F11";
+                if (f11 || _fullscreen) SetFullscreen(f11 && !_fullscreen, f11 && !_fullscreen);
+                return;
+            }
             // Only "fullscreen" and "webfullscreen" carry "on". Any other type lacks it, so
             // GetProperty throws and the catch below ignores the message.
             var on = root.GetProperty("on").GetBoolean();
@@ -554,6 +563,9 @@ public sealed class PlayerView : UserControl
         // The bar hides only in chromeless mode. "webfullscreen" sets chromeless without window,
         // so the bar disappears while the window stays normal.
         _bar.IsVisible = !chromeless;
+        var sync = $"window.ixnetiaSetFull && ixnetiaSetFull({(window ? "true" : "false")})";
+        _host?.Web?.ExecuteScriptAsync(sync);
+        _linux?.RunScriptAsync(sync);
         Log($"切换全屏 chromeless={chromeless} window={window}");
         FullscreenChanged?.Invoke(chromeless, window);
         // The host is resynced after every real change, because hiding the bar and resizing the
