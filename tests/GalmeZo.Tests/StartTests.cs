@@ -12,6 +12,7 @@ public class StartTests
     {
         DiskCache.Shared.Clear();
         var saved = ApiClient.Shared.BaseUrl;
+        DiskCache.Shared.Clear();   // a home page cached by an earlier test would hide the error
         ApiClient.Shared.BaseUrl = "http://127.0.0.1:9/";
         try
         {
