@@ -10,7 +10,6 @@ public class StartTests
     [AvaloniaFact]
     public async Task Start_without_a_server_shows_home_nav_and_the_load_error()
     {
-        DiskCache.Shared.Clear();
         var saved = ApiClient.Shared.BaseUrl;
         DiskCache.Shared.Clear();   // a home page cached by an earlier test would hide the error
         ApiClient.Shared.BaseUrl = "http://127.0.0.1:9/";
