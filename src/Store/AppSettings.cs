@@ -21,9 +21,11 @@ public sealed class AppSettings
     public string? Language { get; set; }
     public string? Token { get; set; }
 
+    /// <summary>Where a .torrent is saved without asking: the chosen folder, else Downloads/IxneTia.</summary>
     [JsonIgnore]
-    public string DefaultTorrentDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "IxneTia");
+    public string DefaultTorrentDirectory => string.IsNullOrEmpty(TorrentDirectory)
+        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "IxneTia")
+        : TorrentDirectory;
 
     // 文件缺失或损坏时用默认值
     private static AppSettings Load()

@@ -309,8 +309,7 @@ public sealed class DetailView : UserControl
         box.Children.Add(_panFormBox);
         if (d.Pan.Count == 0)
             box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("还没有网友分享网盘资源。你手上要是有，点右上角「我有资源」投一条 —— 所有人都能免费取用。"), FontSize = 13, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textFaint"));
-        else
-            box.Children.Add(_panList);
+        box.Children.Add(_panList);
         return box;
     }
 
@@ -373,7 +372,7 @@ public sealed class DetailView : UserControl
                         results.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = (it.Ok ? "✓ " : "✗ ") + it.Msg + "  " + it.Url, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.ForegroundProperty, it.Ok ? "accent" : "error"));
                     // Fields are cleared only when at least one link was added. On failure, the
                     // pasted text stays so it can be corrected.
-                    if (r.Added > 0) { text.Text = quality.Text = episode.Text = remark.Text = ""; sub.IsChecked = false; await LoadAsync(); }
+                    if (r.Added > 0) { text.Text = quality.Text = episode.Text = remark.Text = ""; sub.IsChecked = false; RenderPan((await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new Dictionary<string, string> { ["did"] = d.Did })).Item1); }
                 }
                 catch (Exception ex) { message.Text = ex.Message; PaletteExtensions.Dyn(message, TextBlock.ForegroundProperty, "error"); }
                 finally { submit.IsEnabled = true; if (submit.Content is TextBlock idle) idle.Text = L10nFns.L("提交"); }

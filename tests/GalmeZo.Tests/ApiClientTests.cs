@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using GalmeZo.Network;
 using Xunit;
 
@@ -5,7 +6,8 @@ namespace GalmeZo.Tests;
 
 public class ApiClientTests
 {
-    [Fact]
+    // On the UI thread: signing out tells every main window built by earlier tests to rebuild its account bar.
+    [AvaloniaFact]
     public async Task ApiClient_reads_the_stand_in_and_turns_error_envelopes_into_ApiException()
     {
         TestSite.Use();

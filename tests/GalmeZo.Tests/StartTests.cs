@@ -10,6 +10,7 @@ public class StartTests
     [AvaloniaFact]
     public async Task Start_without_a_server_shows_home_nav_and_the_load_error()
     {
+        DiskCache.Shared.Clear();   // a home cached by another test would stand in for the error
         var saved = ApiClient.Shared.BaseUrl;
         ApiClient.Shared.BaseUrl = "http://127.0.0.1:9/";
         try
