@@ -27,20 +27,20 @@ public class AccountTests
         var login = new LoginWindow();
         login.Show();
         var image = login.GetLogicalDescendants().OfType<Image>().Single();
-        Drive.Click(login, "登录");
+        await Drive.Click(login, "登录");
         Assert.True(Probe.Shows(login, "请填写账号和密码"));
 
         (Drive.Box(login, "账号").Text, Drive.Box(login, "输入密码").Text) = ("demo", "wrong");
-        Drive.Click(login, "登录");
+        await Drive.Click(login, "登录");
         await Drive.Until(() => image.Source != null, "captcha image");
         Assert.True(Drive.Box(login, "图片中的字符").IsEffectivelyVisible);
         Assert.True(Probe.Shows(login, "账号或密码错误"));
-        Drive.Click(login, "登录");
+        await Drive.Click(login, "登录");
         Assert.True(Probe.Shows(login, "请输入图片验证码"));
 
         Drive.Box(login, "输入密码").Text = "demo123";
         Drive.Box(login, "图片中的字符").Text = State.LoginCaptchas.Values.Single();
-        Drive.Click(login, "登录");
+        await Drive.Click(login, "登录");
         await Drive.Until(() => AuthStore.Shared.IsLoggedIn, "signed in");
         Assert.False(login.IsVisible);
 
@@ -76,7 +76,7 @@ public class AccountTests
         await center.LoadAsync();
         await Drive.Until(() => Probe.Shows(center, "已连续签到 2 天"), "streak before");
 
-        Drive.Click(center, "签到领BT币");
+        await Drive.Click(center, "签到领BT币");
         await Drive.Until(() => Probe.Shows(center, "已连续签到 3 天"), "streak after");
         Assert.Equal(gold + 7, u.Gold);
         Assert.Contains($"BT币 {gold + 7}", Probe.Texts(center));

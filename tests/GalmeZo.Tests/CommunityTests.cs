@@ -15,23 +15,23 @@ public class CommunityTests
         var window = new MainWindow();
         window.Show();
         await window.StartAsync();
-        Act.Press(window, "社区");
-        await Act.Until(() => Probe.Shows(window, "大家最近在追什么剧？"));
+        Drive.Tap(window, "社区");
+        await Drive.Until(() => Probe.Shows(window, "大家最近在追什么剧？"));
         Assert.False(Probe.Shows(window, "【公告】每日签到领 BT 币"));
-        Act.Click(window, "下一页");
-        await Act.Until(() => Probe.Shows(window, "【公告】每日签到领 BT 币"));
+        await Drive.Click(window, "下一页");
+        await Drive.Until(() => Probe.Shows(window, "【公告】每日签到领 BT 币"));
         Assert.False(Probe.Shows(window, "大家最近在追什么剧？"));
-        Act.Press(window, "求片");
-        await Act.Until(() => Probe.Shows(window, post.Title));
+        Drive.Tap(window, "求片");
+        await Drive.Until(() => Probe.Shows(window, post.Title));
         Assert.False(Probe.Shows(window, "【公告】每日签到领 BT 币"));
         Assert.False(Probe.Shows(window, "大家最近在追什么剧？"));
-        Act.Press(window, post.Title);
-        await Act.Until(() => Probe.Shows(window, "片名想不起来了"));
+        Drive.Tap(window, post.Title);
+        await Drive.Until(() => Probe.Shows(window, "片名想不起来了"));
         await TestSite.LoginAsync();
         try
         {
-            Act.Click(window, "赞 " + likes);
-            await Act.Until(() => Probe.Shows(window, $"已赞 {likes + 1}"));
+            await Drive.Click(window, "赞 " + likes);
+            await Drive.Until(() => Probe.Shows(window, $"已赞 {likes + 1}"));
         }
         finally { TestSite.Use(); window.Close(); }
     }

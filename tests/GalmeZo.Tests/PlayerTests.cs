@@ -32,7 +32,7 @@ public class PlayerTests
             Assert.Equal(shown ? WindowState.Normal : WindowState.FullScreen, window.WindowState);
         }
 
-        Act.Click(player, "全屏");
+        await Drive.Click(player, "全屏");
         Chrome(false);
         // In a run the keyboard sits in the embedded page's view once it is clicked.
         window.GetVisualDescendants().OfType<NativeWebView>().Single().Focus();
@@ -44,10 +44,10 @@ public class PlayerTests
         Chrome(true);
         Assert.Equal([(true, true), (false, false), (true, true), (false, false)], changes);
 
-        Act.Click(window, "‹ 返回");
+        await Drive.Click(window, "‹ 返回");
         Assert.False(player.IsEffectivelyVisible);
         Assert.Same(player, window.GetLogicalDescendants().OfType<PlayerView>().Single());
-        Act.Press(window, "社区");
+        Drive.Tap(window, "社区");
         Assert.Empty(window.GetLogicalDescendants().OfType<PlayerView>());
         window.Close();
     }

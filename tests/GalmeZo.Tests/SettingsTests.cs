@@ -33,22 +33,22 @@ public class SettingsTests
 
         var folder = Directory.CreateDirectory(Path.Combine(TestApp.Root, "torrents")).FullName;
         Picks.On(host, folder);
-        Drive.Click(view, "选择…");
+        await Drive.Click(view, "选择…");
         await Drive.Until(() => AppSettings.Shared.TorrentDirectory == folder, "folder chosen");
         Assert.False(AppSettings.Shared.AskEverySave);
         Assert.Contains(folder, Probe.Texts(view));
         var ask = view.GetLogicalDescendants().OfType<CheckBox>().Single();
         Assert.True(ask.IsEnabled);
-        Drive.Click(view, "恢复默认");
+        await Drive.Click(view, "恢复默认");
         Assert.Null(AppSettings.Shared.TorrentDirectory);
         Assert.True(AppSettings.Shared.AskEverySave && ask.IsChecked == true && !ask.IsEnabled);
 
-        Drive.Click(view, "清除缓存");
+        await Drive.Click(view, "清除缓存");
         await Drive.Until(() => Sized(view, t => t == "0 B"), "cache cleared");
         Assert.True(Probe.Shows(view, "已清除 "));
         Assert.Equal(0, DiskCache.Shared.SizeInBytes() + AsyncImage.CacheSizeInBytes());
 
-        Drive.Click(view, "检查更新");
+        await Drive.Click(view, "检查更新");
         await Drive.Until(() => Probe.Shows(view, "发现新版本 " + TestSite.State.Data.Update.Version), "update found");
         await Drive.Until(() => opened.All.OfType<UpdateWindow>().Any(), "update window");
     }

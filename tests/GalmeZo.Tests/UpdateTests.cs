@@ -19,16 +19,16 @@ public class UpdateTests
         var window = new MainWindow();
         window.Show();
         await window.StartAsync();
-        await Act.Until(() => window.OwnedWindows.Count > 0);
+        await Drive.Until(() => window.OwnedWindows.Count > 0);
         Assert.True(Probe.Shows(window, "新版本 1.3.0"));
         Assert.True(TestSite.State.Heartbeats > beats);
         var dialog = Assert.IsType<UpdateWindow>(Assert.Single(window.OwnedWindows));
-        Act.Click(dialog, "立即更新");
-        await Act.Until(() => Probe.Shows(dialog, "AppImage"));
+        await Drive.Click(dialog, "立即更新");
+        await Drive.Until(() => Probe.Shows(dialog, "AppImage"));
         Assert.Equal(1, dialog.GetLogicalDescendants().OfType<ProgressBar>().Single().Value);
         var file = Path.Combine(Path.GetTempPath(), "IxneTia-update", "GalmeZo-1.3.0.AppImage");
         Assert.Equal(TestSite.State.Data.Update.Size, new FileInfo(file).Length);
-        Assert.True(Act.Button(dialog, "重试").IsEnabled);
+        Assert.True(Drive.Button(dialog, "重试").IsEnabled);
         dialog.Close();
         window.Close();
     }
@@ -44,11 +44,11 @@ public class UpdateTests
         window.Show();
         try
         {
-            Act.Click(window, "检查更新");
-            await Act.Until(() => Probe.Shows(window, "已经是最新版本"));
+            await Drive.Click(window, "检查更新");
+            await Drive.Until(() => Probe.Shows(window, "已经是最新版本"));
             AppSettings.Shared.BaseUrl = "http://127.0.0.1:9/";
-            Act.Click(window, "检查更新");
-            await Act.Until(() => Probe.Shows(window, "检查失败："));
+            await Drive.Click(window, "检查更新");
+            await Drive.Until(() => Probe.Shows(window, "检查失败："));
         }
         finally { update.Build = build; TestSite.Use(); window.Close(); }
     }

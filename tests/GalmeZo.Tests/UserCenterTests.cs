@@ -29,10 +29,10 @@ public class UserCenterTests
         await center.LoadAsync();
         Assert.Contains($"{u.Notices.Count}", Probe.Texts(center));
 
-        Drive.Click(center, "150 BT币兑换");
+        await Drive.Click(center, "150 BT币兑换");
         await Drive.Until(() => Probe.Shows(center, "BT币余额不足"), "refused");
         State.AddGold(u, 150, "测试", "测试");
-        Drive.Click(center, "150 BT币兑换");
+        await Drive.Click(center, "150 BT币兑换");
         await Drive.Until(() => Probe.Texts(center).Contains("尊享会员至 " + Ui.DateText(u.VipExpired)), "member till");
         Assert.InRange(u.VipExpired, SiteState.Now + 27 * 86400, SiteState.Now + 32 * 86400);
         Assert.True(Probe.Shows(center, "兑换成功") && Probe.Texts(center).Contains("BT币 100"));
@@ -45,7 +45,7 @@ public class UserCenterTests
 
         Drive.Tap(center, "继续观看");
         await Drive.Until(() => Probe.Shows(center, "继续播放"), "watching");
-        Drive.Click(center, "继续播放");
+        await Drive.Click(center, "继续播放");
         Assert.Equal(u.Watching[0].Did, played?.Did);
 
         Drive.Tap(center, "我的消息");
@@ -56,7 +56,7 @@ public class UserCenterTests
         await Drive.Until(() => State.SessionCaptchas.Count == 1, "nickname captcha");
         Drive.Box(center, "新昵称").Text = "改名测试";
         Drive.Box(center, "图片验证码").Text = State.SessionCaptchas.Values.Single();
-        Drive.Click(center, "保存");
+        await Drive.Click(center, "保存");
         await Drive.Until(() => Probe.Texts(center).Contains("改名测试"), "renamed");
         Assert.True(Probe.Shows(center, "昵称已更新"));
 
@@ -65,7 +65,7 @@ public class UserCenterTests
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
         Picks.On(host, png);
         Drive.Tap(center, "修改头像");
-        Drive.Click(center, "选择图片并上传");
+        await Drive.Click(center, "选择图片并上传");
         await Drive.Until(() => u.Photo != null && AuthStore.Shared.User!.Photo?.EndsWith(u.Photo) == true, "avatar");
         Assert.True(Probe.Shows(center, "头像已更新"));
         Assert.Equal(await File.ReadAllBytesAsync(png), State.Photos[u.Uid].Bytes);
@@ -83,12 +83,12 @@ public class UserCenterTests
         await Drive.Until(() => State.SessionCaptchas.Count == 1, "captcha");
         var first = State.SessionCaptchas.Values.Single();
         Drive.Box(view, "新昵称").Text = " ";
-        Drive.Click(view, "保存");
+        await Drive.Click(view, "保存");
         Assert.True(Probe.Shows(view, "昵称和验证码都要填"));
 
         Drive.Box(view, "新昵称").Text = "改名测试";
         Drive.Box(view, "图片验证码").Text = first == "0000" ? "0001" : "0000";
-        Drive.Click(view, "保存");
+        await Drive.Click(view, "保存");
         await Drive.Until(() => State.SessionCaptchas.Count == 1 && Drive.Box(view, "图片验证码").Text == "", "new captcha");
         Assert.True(Probe.Shows(view, "验证码错误"));
         Assert.NotEqual("改名测试", State.User("demo")!.Nickname);
