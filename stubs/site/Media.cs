@@ -203,7 +203,7 @@ public static class Media
         ["announce"] = announce,
         ["comment"] = t.Title,
         ["created by"] = "GalmeZo site stand-in",
-        ["creation date"] = SiteState.Now - r.Days * 86400L,
+        ["creation date"] = new DateTimeOffset(SiteState.Today.AddDays(-r.Days), TimeSpan.Zero).ToUnixTimeSeconds(),
         ["info"] = Info(t, r),
     });
 

@@ -54,7 +54,7 @@ public class AccountTests
 
         var main = new MainWindow();
         main.Show();
-        Drive.Tap(main, "退出");
+        await Drive.Click(main, "退出");
         Assert.False(AuthStore.Shared.IsLoggedIn);
         Assert.Null(Saved().Token);
         Assert.True(Probe.Shows(main, "登录"));
@@ -85,7 +85,7 @@ public class AccountTests
 
         // The account bar, built before (its sign status not loaded), still offers the sign-in; the
         // server gives nothing twice a day.
-        Drive.Tap(main, "签到领BT币");
+        await Drive.Click(main, "签到领BT币");
         await Drive.Until(() => Probe.Shows(main, "今天已经签过了"), "already signed");
         await Drive.Until(() => Probe.Shows(main, "今日已签到"), "bar greyed");
         Assert.Equal(gold + 7, u.Gold);

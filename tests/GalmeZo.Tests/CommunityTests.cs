@@ -15,17 +15,17 @@ public class CommunityTests
         var window = new MainWindow();
         window.Show();
         await window.StartAsync();
-        Drive.Tap(window, "社区");
+        await Drive.Click(window, "社区");
         await Drive.Until(() => Probe.Shows(window, "大家最近在追什么剧？"));
         Assert.False(Probe.Shows(window, "【公告】每日签到领 BT 币"));
         await Drive.Click(window, "下一页");
         await Drive.Until(() => Probe.Shows(window, "【公告】每日签到领 BT 币"));
         Assert.False(Probe.Shows(window, "大家最近在追什么剧？"));
-        Drive.Tap(window, "求片");
+        await Drive.Click(window, "求片");
         await Drive.Until(() => Probe.Shows(window, post.Title));
         Assert.False(Probe.Shows(window, "【公告】每日签到领 BT 币"));
         Assert.False(Probe.Shows(window, "大家最近在追什么剧？"));
-        Drive.Tap(window, post.Title);
+        await Drive.Click(window, post.Title);
         await Drive.Until(() => Probe.Shows(window, "片名想不起来了"));
         await TestSite.LoginAsync();
         try

@@ -62,10 +62,21 @@ public static class Drive
     /// <summary>Waits until a TextBlock with exactly this text is there, and gives it.</summary>
     public static Task<TextBlock> Text(ILogical root, string text) => Until(() => All<TextBlock>(root).FirstOrDefault(t => t.Text == text));
 
-    /// <summary>Clicks the Button labelled with this text, or else the TextBlock showing it.</summary>
-    public static async Task Click(ILogical root, string text) => Click(await Until(() =>
-        All<Button>(root).FirstOrDefault(b => (b.Content as string ?? (b.Content as TextBlock)?.Text) == text)
-        ?? (Control?)All<TextBlock>(root).FirstOrDefault(t => t.Text == text)));
+    /// <summary>
+    /// Clicks the Button labelled with this text, or else the TextBlock showing it. A view that is
+    /// still rebuilding can replace the target under the pointer, so it is looked up again then.
+    /// </summary>
+    public static async Task Click(ILogical root, string text)
+    {
+        for (var tries = 0; ; tries++)
+        {
+            var target = await Until(() =>
+                All<Button>(root).FirstOrDefault(b => (b.Content as string ?? (b.Content as TextBlock)?.Text) == text)
+                ?? (Control?)All<TextBlock>(root).FirstOrDefault(t => t.Text == text && t.IsEffectivelyVisible && TopLevel.GetTopLevel(t) != null));
+            try { Click(target); return; }
+            catch (InvalidOperationException) when (tries < 3) { await Task.Delay(100); }
+        }
+    }
 
     /// <summary>
     /// A Button through its Click event, anything else with the mouse at its centre. Text draws
@@ -131,17 +142,6 @@ public static class Drive
         var t = root.GetLogicalDescendants().OfType<TextBlock>().First(x => x.Text == label);
         var kids = ((Panel)t.Parent!).Children;
         return (kids[kids.IndexOf(t) + 1] as TextBlock)?.Text;
-    }
-
-    /// <summary>Presses and releases the left button on the middle of the TextBlock that reads text.</summary>
-    public static void Tap(ILogical root, string text)
-    {
-        var t = root.GetLogicalDescendants().OfType<TextBlock>().First(x => x.Text == text && x.IsEffectivelyVisible);
-        var w = (Window)TopLevel.GetTopLevel(t)!;
-        w.UpdateLayout();
-        var p = t.TranslatePoint(new Point(t.Bounds.Width / 2, t.Bounds.Height / 2), w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
     }
 
     /// <summary>A shown window holding the view, as MainWindow's content area would.</summary>

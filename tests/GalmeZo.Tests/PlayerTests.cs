@@ -47,7 +47,7 @@ public class PlayerTests
         await Drive.Click(window, "‹ 返回");
         Assert.False(player.IsEffectivelyVisible);
         Assert.Same(player, window.GetLogicalDescendants().OfType<PlayerView>().Single());
-        Drive.Tap(window, "社区");
+        await Drive.Click(window, "社区");
         Assert.Empty(window.GetLogicalDescendants().OfType<PlayerView>());
         window.Close();
     }

@@ -37,22 +37,22 @@ public class UserCenterTests
         Assert.InRange(u.VipExpired, SiteState.Now + 27 * 86400, SiteState.Now + 32 * 86400);
         Assert.True(Probe.Shows(center, "兑换成功") && Probe.Texts(center).Contains("BT币 100"));
 
-        Drive.Tap(center, "BT币记录");
+        await Drive.Click(center, "BT币记录");
         await Drive.Until(() => Probe.Texts(center).Contains("-150"), "coin log");
         Assert.DoesNotContain("测试 0", Probe.Texts(center));
-        Drive.Tap(center, "2");
+        await Drive.Click(center, "2");
         await Drive.Until(() => Probe.Texts(center).Contains("测试 0"), "page 2");
 
-        Drive.Tap(center, "继续观看");
+        await Drive.Click(center, "继续观看");
         await Drive.Until(() => Probe.Shows(center, "继续播放"), "watching");
         await Drive.Click(center, "继续播放");
         Assert.Equal(u.Watching[0].Did, played?.Did);
 
-        Drive.Tap(center, "我的消息");
+        await Drive.Click(center, "我的消息");
         await Drive.Until(() => Probe.Shows(center, u.Notices[0].Nickname), "messages");
 
         State.SessionCaptchas.Clear();
-        Drive.Tap(center, "修改昵称");
+        await Drive.Click(center, "修改昵称");
         await Drive.Until(() => State.SessionCaptchas.Count == 1, "nickname captcha");
         Drive.Box(center, "新昵称").Text = "改名测试";
         Drive.Box(center, "图片验证码").Text = State.SessionCaptchas.Values.Single();
@@ -64,7 +64,7 @@ public class UserCenterTests
         await File.WriteAllBytesAsync(png, Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
         Picks.On(host, png);
-        Drive.Tap(center, "修改头像");
+        await Drive.Click(center, "修改头像");
         await Drive.Click(center, "选择图片并上传");
         await Drive.Until(() => u.Photo != null && AuthStore.Shared.User!.Photo?.EndsWith(u.Photo) == true, "avatar");
         Assert.True(Probe.Shows(center, "头像已更新"));
