@@ -251,7 +251,7 @@ public sealed class MessageView : UserControl
         Content = new Border { Margin = new Thickness(24, 0, 24, 24), Child = content },
     };
 
-    private static Control Card(Control body) => new Border
+    internal static Border Card(Control body) => new Border
     {
         Padding = new Thickness(14),
         CornerRadius = new CornerRadius(10),
@@ -320,7 +320,7 @@ public sealed class CommunityView : UserControl
 
     private Control Row(BbsPost post)
     {
-        var card = Card(new StackPanel
+        var card = MessageView.Card(new StackPanel
         {
             Spacing = 6,
             Children =
@@ -367,7 +367,7 @@ public sealed class CommunityView : UserControl
                     back,
                     Ui.SectionHeader(post.Title),
                     Sub(Info(post)),
-                    Card(content),
+                    MessageView.Card(content),
                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { like, error } },
                     Ui.SectionHeader(L10nFns.L("回复") + " (" + post.Replies.Count + ")"),
                 },
@@ -375,7 +375,7 @@ public sealed class CommunityView : UserControl
             if (post.Replies.Count == 0) page.Children.Add(Sub(L10nFns.L("还没有回复")));
             foreach (var reply in post.Replies)
             {
-                page.Children.Add(Card(new StackPanel
+                page.Children.Add(MessageView.Card(new StackPanel
                 {
                     Spacing = 6,
                     Children =
@@ -419,14 +419,6 @@ public sealed class CommunityView : UserControl
         HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
         Content = new Border { Margin = new Thickness(24), Child = content },
     };
-
-    private static Border Card(Control body) => new Border
-    {
-        Padding = new Thickness(14),
-        CornerRadius = new CornerRadius(10),
-        BorderThickness = new Thickness(1),
-        Child = body,
-    }.Dyn(Border.BackgroundProperty, "surface").Dyn(Border.BorderBrushProperty, "borderSoft");
 
     private static Control Sub(string text) => new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap }
         .Dyn(TextBlock.ForegroundProperty, "textFaint");
