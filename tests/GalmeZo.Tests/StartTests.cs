@@ -1,6 +1,5 @@
 using Avalonia.Headless.XUnit;
 using GalmeZo.Network;
-using GalmeZo.Views;
 using Xunit;
 
 namespace GalmeZo.Tests;
@@ -10,15 +9,12 @@ public class StartTests
     [AvaloniaFact]
     public async Task Start_without_a_server_shows_home_nav_and_the_load_error()
     {
-        DiskCache.Shared.Clear();   // a home cached by another test would stand in for the error
         var saved = ApiClient.Shared.BaseUrl;
         DiskCache.Shared.Clear();   // a home page cached by an earlier test would hide the error
         ApiClient.Shared.BaseUrl = "http://127.0.0.1:9/";
         try
         {
-            var window = new MainWindow();
-            window.Show();
-            await window.StartAsync();
+            var window = await Drive.StartAsync();
             Assert.True(Probe.Shows(window, "首页"));
             Assert.True(Probe.Shows(window, "加载失败："));
             window.Close();
