@@ -119,7 +119,8 @@ public sealed class MainWindow : Window
             if (e.Source is Visual src && (Inside(src, _suggestPanel) || Inside(src, _searchBox))) return;
             _suggestPanel.IsVisible = false;
         }, RoutingStrategies.Tunnel, handledEventsToo: false);
-        Action onAuth = () => BuildAccountBar();
+        // A logged-out account keeps no sign status, whichever 退出 was used.
+        Action onAuth = () => { if (!AuthStore.Shared.IsLoggedIn) _signStatus = null; BuildAccountBar(); };
         AuthStore.Shared.Changed += onAuth;
         // A closed window (one replaced by a language switch) stops following the account and the day.
         Closed += (_, _) => { AuthStore.Shared.Changed -= onAuth; _dayWatch.Stop(); };
@@ -804,12 +805,18 @@ public sealed class MainWindow : Window
         {
             Console.WriteLine("当前 " + UpdateService.CurrentVersion + "  build " + UpdateService.CurrentBuild);
             if (mode == "panel")
+            {
+                // StartAsync runs before the window is shown; the dialog needs a shown owner.
+                var opened = new TaskCompletionSource();
+                Opened += (_, _) => opened.TrySetResult();
+                if (!IsVisible) await opened.Task;
                 await new UpdateWindow(new UpdateInfo
                 {
                     HasUpdate = true, Version = "1.0.2", Build = 2, Size = 63_000_000,
                     Notes = L10nFns.L("示例更新说明：\n· 修好了 A\n· 加上了 B"), Published = "2026-08-29",
                     Url = "https://example.invalid/IxneTia-Setup-1.0.2.exe",
                 }).ShowDialog(this);
+            }
             else
                 try
                 {
@@ -825,7 +832,8 @@ public sealed class MainWindow : Window
             _search.Text = sug;
             await Task.Delay(500);
             _search.Focus();
-            await Task.Delay(300);
+            // The reply of a cold start can take a while; print once it has been rendered.
+            for (var i = 0; i < 50 && !_suggestPanel.IsVisible; i++) await Task.Delay(100);
             Console.WriteLine($"联想 {_suggestions.Count} 条，弹层={(_suggestPanel.IsVisible ? "已展开" : "未展开")}");
             foreach (var hit in _suggestions) Console.WriteLine($"  {hit.Did}  {hit.TitleMarked}  {hit.Year}  资源数({hit.Torrents})");
             // Without IXNETIA_SHOT the process exits after printing; with it, startup carries on

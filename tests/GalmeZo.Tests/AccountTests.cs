@@ -52,12 +52,18 @@ public class AccountTests
         Assert.Equal(token, ApiClient.Shared.Token);
         Assert.Equal("10001", (await ApiClient.Shared.MeAsync()).Uid);
 
+        using var keep = Drive.Keep(State.User("demo")!);
         var main = new MainWindow();
         main.Show();
+        await Drive.Click(main, "签到领BT币");
+        await Drive.Until(() => Probe.Shows(main, "今日已签到"), "bar greyed");
         await Drive.Click(main, "退出");
         Assert.False(AuthStore.Shared.IsLoggedIn);
         Assert.Null(Saved().Token);
         Assert.True(Probe.Shows(main, "登录"));
+        // Logged out, the sign entry is offered again and asks for a login.
+        await Drive.Click(main, "签到领BT币");
+        await Drive.Dialog(main);
     }
 
     [AvaloniaFact]
