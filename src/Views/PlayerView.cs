@@ -578,8 +578,9 @@ public sealed class PlayerView : UserControl
         // 退出时收回窗口，别带着无边框和全屏进大厅
         SetFullscreen(false, false);
         _host?.Close();
-        // 清掉视频状态而不是停在末帧。
-        _linux?.Navigate("about:blank");
+        // 清掉视频状态而不是停在末帧。Posted so that it runs after a new player's view has been
+        // attached: its decision waits on the UI thread, which a view being created makes wait on GTK.
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => _linux?.Navigate("about:blank"), Avalonia.Threading.DispatcherPriority.Background);
     }
 
     private async Task ReloadLinuxAsync()
