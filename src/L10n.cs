@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Avalonia.Platform;
 using GalmeZo.Store;
 
@@ -11,6 +12,8 @@ public static class L10n
 
     private static string? _current;
     private static Dictionary<string, string>? _table;
+    /// <summary>带 {0}、{1}… 的键转成的匹配式，长的先试。</summary>
+    private static List<(Regex Key, string Text)>? _patterns;
 
     /// <summary>首次读取时沿用上次保存的语言。</summary>
     public static string Current => _current ??= Load(AppSettings.Shared.Language);
@@ -29,7 +32,16 @@ public static class L10n
         _current = Load(lang);
     }
 
-    public static string T(string s) => Current != "zh-Hans" && _table!.TryGetValue(s, out var t) ? t : s;
+    /// <summary>先查整句；查不到再试带值的键，把匹配到的值填进译文。</summary>
+    public static string T(string s)
+    {
+        if (Current == "zh-Hans") return s;
+        if (_table!.TryGetValue(s, out var t)) return t;
+        foreach (var (key, text) in _patterns!)
+            if (key.Match(s) is { Success: true } m)
+                return string.Format(text, Enumerable.Range(0, m.Groups.Count - 1).Select(i => (object)m.Groups["v" + i].Value).ToArray());
+        return s;
+    }
 
     private static string Load(string? lang)
     {
@@ -38,7 +50,10 @@ public static class L10n
         if (lang != "zh-Hans")
         {
             using var stream = AssetLoader.Open(new Uri($"avares://GalmeZo/Assets/l10n/{lang}.json"));
-            _table = JsonSerializer.Deserialize<Dictionary<string, string>>(stream);
+            _table = JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+            _patterns = _table.Where(p => p.Key.Contains("{0}")).OrderByDescending(p => p.Key.Length)
+                .Select(p => (new Regex("^" + Regex.Replace(Regex.Escape(p.Key), @"\\\{(\d+)}", "(?<v$1>.*)") + "$", RegexOptions.Singleline), p.Value))
+                .ToList();
         }
         return lang;
     }

@@ -28,8 +28,7 @@ public sealed class FilterResultView : GridPage
 
     protected override (string, string)? Explain => (_name, _explain);
     /// <summary>
-    /// The name and explanation are joined before lookup, so this key only translates if that exact
-    /// combined text has an entry.
+    /// The name and explanation are joined before lookup, which finds the text under "没有找到{0}".
     /// </summary>
     protected override string EmptyText => L10nFns.L("没有找到" + _name + _explain);
 

@@ -73,8 +73,7 @@ public sealed class HomeView : UserControl
         AddBlock(L10nFns.L("热门关注"), data.Follow, data.Date);
         AddBlock(L10nFns.L("人间情暖"), data.Erotica, data.Date);
         AddBlock(L10nFns.L("狂热追剧"), data.Tv, data.Date);
-        // The year is joined into the text before it goes to L, so the lookup key changes from
-        // year to year.
+        // The year is joined into the text before it goes to L, which finds it under "{0}年最新".
         AddBlock(L10nFns.L(data.Year + "年最新"), data.New, data.Date);
         AddBlock(L10nFns.L("最近更新"), data.List, data.Date);
     }

@@ -103,6 +103,10 @@ public class SettingsTests
             await Drive.Until(() => Probe.Texts(now).Contains("Home"), "English sidebar");
             Assert.Equal("Title/cast/director/region/rating, combine freely…", now.GetLogicalDescendants().OfType<TextBox>().First().Watermark);
             Assert.True(Probe.Shows(now, "Sign in") && Probe.Shows(now, "Check in for BT coins"));
+            // A text built with a value: the home block of the newest year.
+            await Drive.Until(() => Probe.Texts(now).Any(t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^Latest of \d{4}$")), "built text");
+            // The longest key that matches wins, and each value keeps its place.
+            Assert.Equal("Episode 3 · at 01:00 / 40:00 (3%)", L10nFns.L("第 3 集 · 看到 01:00 / 40:00（3%）"));
             var e = await Assert.ThrowsAsync<ApiException>(() => ApiClient.Shared.MeAsync());
             Assert.Equal("Please sign in first", e.Message);
         }
