@@ -343,7 +343,6 @@ public sealed class MainWindow : Window
             _accountBar.Children.Add(TextButton(L10nFns.L("退出"), () =>
             {
                 AuthStore.Shared.Logout();
-                _signStatus = null;
                 // Leaving the user center on logout avoids showing account data after it has been
                 // cleared.
                 if (_content.Content is UserCenterView) GoHome();
