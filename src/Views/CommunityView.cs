@@ -176,15 +176,17 @@ public sealed class MessageView : UserControl
     public async Task LoadAsync()
     {
         _body.Content = Ui.Loading("加载中…");
+        // The tab is taken when the load starts. A result that arrives after a switch is dropped.
+        var tab = _tab;
         try
         {
-            var data = await ApiClient.Shared.MessagesAsync(_tab, "all");
-            // The renderer is picked by _tab at the time the result arrives. If the tab changes
-            // during a load, the data may be drawn by the other renderer.
-            _body.Content = _tab == "notice" ? RenderNotice(data) : RenderBoard(data);
+            var data = await ApiClient.Shared.MessagesAsync(tab, "all");
+            if (tab != _tab) return;
+            _body.Content = tab == "notice" ? RenderNotice(data) : RenderBoard(data);
         }
         catch (Exception e)
         {
+            if (tab != _tab) return;
             // The error view offers a retry that reloads the current tab.
             _body.Content = Ui.Error(e.Message, () => _ = LoadAsync());
         }

@@ -647,9 +647,9 @@ public sealed class DetailView : UserControl
         var r = Regex.Match(title, @"第\s*(\d+)\s*(?:[-–—~～]\s*(\d+)\s*)?集"); // 第6-12集 / 第5集
         if (r.Success)
         {
-            // A range is ranked by its upper end. "第6-12集" gives (1, 12), and "第5集" gives (1, 5).
+            // A range is ranked by its upper end, "第6-12集" gives (1, 12); a single "第5集" gives (0, 5).
             var hi = r.Groups[2].Success ? r.Groups[2].Value : r.Groups[1].Value;
-            return (1, int.Parse(hi));
+            return (r.Groups[2].Success ? 1 : 0, int.Parse(hi));
         }
         // With no match, the title gets the lowest category and -1, so it sorts after every title
         // that matched.

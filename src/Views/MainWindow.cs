@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -704,7 +705,7 @@ public sealed class MainWindow : Window
         };
         // Scores that don't parse, or that are 1 or below, are left out, so missing or placeholder
         // ratings show no star.
-        if (double.TryParse(hit.Score, out var score) && score > 1)
+        if (double.TryParse(hit.Score, NumberStyles.Any, CultureInfo.InvariantCulture, out var score) && score > 1)
             right.Children.Add(new TextBlock
             {
                 Text = "★" + score.ToString("0.0"), FontSize = 11.5, FontFamily = FontFamily.Parse("Consolas, Menlo, monospace"),

@@ -268,11 +268,11 @@ namespace GalmeZo.Views
 
                     throw new InvalidOperationException(L10nFns.L("没有拿到磁力链接"));
 
-                var clip = (TopLevel.GetTopLevel(this)
+                var clip = TopLevel.GetTopLevel(this)?.Clipboard
 
-                           ?? throw new InvalidOperationException(L10nFns.L("剪贴板不可用"))).Clipboard;
+                           ?? throw new InvalidOperationException(L10nFns.L("剪贴板不可用"));
 
-                await (clip?.SetTextAsync(res.Magnet) ?? Task.CompletedTask);
+                await clip.SetTextAsync(res.Magnet);
 
                 label.Text = L10nFns.L("复制成功");
 

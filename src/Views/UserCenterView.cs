@@ -583,7 +583,8 @@ public sealed class SignButton : UserControl
             // Signing changes the coin balance, so the store is refreshed and the parent rebuilds the
             // account panel. That
             // rebuild creates a fresh SignButton, which reloads its status from the server and
-            // drops the message rendered above.
+            // drops the message rendered above, so the message stays up for 2 seconds first.
+            await Task.Delay(2000);
             await AuthStore.Shared.RefreshAsync();
             _onSigned();
         }

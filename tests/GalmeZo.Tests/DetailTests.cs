@@ -26,7 +26,7 @@ public class DetailTests
         await Click(w, "‹ 返回");
 
         var n = S.Title("30013")!.Torrents.Select(t => t.Name).ToArray();
-        foreach (var (sort, order) in new[] { ("集数倒序", new[] { 1, 2, 3, 0 }), ("集数倒序", [0, 1, 2, 3]),
+        foreach (var (sort, order) in new[] { ("集数倒序", new[] { 1, 0, 2, 3 }), ("集数倒序", [0, 1, 2, 3]),
             ("按大小排序", [0, 1, 2, 3]), ("按大小排序", [3, 2, 0, 1]), ("按日期排序", [1, 2, 3, 0]) })
         {
             await Click(d, sort);

@@ -23,11 +23,11 @@ public class RuleTests
     }
 
     [Fact]
-    public void ParseEpisode_ranks_full_season_then_range_then_none()
+    public void ParseEpisode_ranks_full_season_then_range_then_single_episode_then_none()
     {
         Assert.Equal((2, 20), DetailView.ParseEpisode("剧 全20集"));
         Assert.Equal((1, 12), DetailView.ParseEpisode("剧 第6-12集"));
-        Assert.Equal((1, 5), DetailView.ParseEpisode("剧 第5集"));
+        Assert.Equal((0, 5), DetailView.ParseEpisode("剧 第5集"));
         Assert.Equal((0, -1), DetailView.ParseEpisode("剧"));
     }
 
