@@ -255,8 +255,9 @@ public sealed class PanCard : UserControl
                 : L10nFns.L(link.Url + " 提取码 " + link.Code);
             var top = TopLevel.GetTopLevel(this);
             // Without a top level or clipboard the copy is skipped, and the label stays as it was.
-            if (top?.Clipboard is { } cb) await cb.SetTextAsync(text);
-            if (top?.Clipboard is not null && copy.Content is TextBlock block) block.Text = L10nFns.L("已复制");
+            if (top?.Clipboard is not { } cb) return;
+            await cb.SetTextAsync(text);
+            if (copy.Content is TextBlock block) block.Text = L10nFns.L("已复制");
         };
         var open = LinkButton(L10nFns.L("浏览器打开"), "textDim");
         open.Click += (_, _) =>
