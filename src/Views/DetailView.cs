@@ -34,7 +34,7 @@ public sealed class DetailView : UserControl
     ItemDetail? _detail;
     public enum TorrentSort { Episode, Size, Date }
     TorrentSort? _sortMode;
-    bool _sizeAscending;
+    bool _ascending;
     StackPanel? _torrentList;
     readonly Dictionary<string, (Border Box, TextBlock Text, TextBlock Count)> _resChips = new();
     StackPanel? _panList;
@@ -535,13 +535,13 @@ public sealed class DetailView : UserControl
             _sortMode = _sortMode == TorrentSort.Episode ? null : TorrentSort.Episode;
             // Leaving or entering episode sort resets direction, so a later size or date click
             // starts from largest or newest.
-            _sizeAscending = false;
+            _ascending = false;
         }
         else if (mode == TorrentSort.Size || mode == TorrentSort.Date)
         {
             // Clicking the active size or date option flips direction. Switching from any other
             // mode starts descending. Size and date share this one flag.
-            _sizeAscending = mode == _sortMode && !_sizeAscending;
+            _ascending = mode == _sortMode && !_ascending;
             _sortMode = mode;
         }
         UpdateSortButtons();
@@ -560,7 +560,7 @@ public sealed class DetailView : UserControl
             // down when sorted descending or by episode, and 180 points up when sorted ascending.
             var rotation = !selected
                 ? -90
-                : ((mode == TorrentSort.Size || mode == TorrentSort.Date) && _sizeAscending)
+                : ((mode == TorrentSort.Size || mode == TorrentSort.Date) && _ascending)
                     ? 180
                     : 0;
             arrow.RenderTransform = new RotateTransform(rotation);
@@ -593,7 +593,7 @@ public sealed class DetailView : UserControl
                     var sb = ParseSize(b.t.Size);
                     // Sizes within half a byte count as equal and keep their original order.
                     // Descending is the default.
-                    if (Math.Abs(sa - sb) > 0.5) return _sizeAscending ? sa.CompareTo(sb) : sb.CompareTo(sa);
+                    if (Math.Abs(sa - sb) > 0.5) return _ascending ? sa.CompareTo(sb) : sb.CompareTo(sa);
                     return a.i.CompareTo(b.i);
                 });
                 break;
@@ -603,7 +603,7 @@ public sealed class DetailView : UserControl
                     // Dates are compared as ordinal text, so the order follows the strings
                     // character by character. A missing date sorts as the empty string.
                     var d = string.CompareOrdinal(a.t.Date ?? "", b.t.Date ?? "");
-                    if (d != 0) return _sizeAscending ? d : -d;
+                    if (d != 0) return _ascending ? d : -d;
                     return a.i.CompareTo(b.i);
                 });
                 break;

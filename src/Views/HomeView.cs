@@ -160,17 +160,17 @@ public sealed class RankRow : UserControl
         // Fixed colours are used only where the badge colour is fixed. Other ranks follow the
         // theme.
         if (rank <= 3) rankText.Foreground = new SolidColorBrush(fore); else rankText.Dyn(TextBlock.ForegroundProperty, "textFaint");
-        var padge = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(6), Background = new SolidColorBrush(back), Child = rankText };
+        var badge = new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(6), Background = new SolidColorBrush(back), Child = rankText };
 
         _title = new TextBlock { Text = title, FontSize = 13, MaxLines = 1, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         _title.Dyn(TextBlock.ForegroundProperty, "textDim");
         var heatText = new TextBlock { Text = $"{heat}℃", FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right }.Dyn(TextBlock.ForegroundProperty, "textFaint");
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        grid.Children.Add(padge);
+        grid.Children.Add(badge);
         grid.Children.Add(_title);
         grid.Children.Add(heatText);
-        Grid.SetColumn(padge, 0);
+        Grid.SetColumn(badge, 0);
         Grid.SetColumn(_title, 1);
         _title.Margin = new Thickness(10, 0, 4, 0);
         Grid.SetColumn(heatText, 2);

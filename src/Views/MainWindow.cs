@@ -412,17 +412,17 @@ public sealed class MainWindow : Window
         if (lang == L10n.Current) return;
         L10n.Set(lang);
         // 沿用当前窗口的位置尺寸
-        var meta = new MainWindow { WindowStartupLocation = WindowStartupLocation.Manual, Position = Position, Width = Width, Height = Height };
+        var window = new MainWindow { WindowStartupLocation = WindowStartupLocation.Manual, Position = Position, Width = Width, Height = Height };
         if (Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime cd)
-            cd.MainWindow = meta;
-        meta.Show();
+            cd.MainWindow = window;
+        window.Show();
         // The window state is applied after Show, so the restored maximised or fullscreen state
         // takes effect on a window that already exists.
         if (WindowState == WindowState.Maximized || WindowState == WindowState.FullScreen)
-            meta.WindowState = WindowState;
+            window.WindowState = WindowState;
         // The new window needs its own startup load of nav, home and account, because none of that
         // state is carried across.
-        _ = meta.StartAsync();
+        _ = window.StartAsync();
         Close();
     }
 

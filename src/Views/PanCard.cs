@@ -149,9 +149,8 @@ public sealed class PanCard : UserControl
             };
             report.Dyn(Button.ForegroundProperty, "textDim");
             var flyout = new MenuFlyout();
-            // The number passed to ReportAsync is the position in this list, 1 to 4, not a bit
-            // flag despite the name.
-            foreach (var (name, bit) in new[]
+            // The reason passed to ReportAsync is the position in this list, 1 to 4.
+            foreach (var (name, reason) in new[]
             {
                 (L10nFns.L("链接失效"), 1),
                 (L10nFns.L("广告引流"), 2),
@@ -160,9 +159,7 @@ public sealed class PanCard : UserControl
             })
             {
                 var menuItem = new MenuItem { Header = name };
-                // The copy gives each handler its own reason value.
-                int captured = bit;
-                menuItem.Click += async (_, _) => await ReportAsync(captured);
+                menuItem.Click += async (_, _) => await ReportAsync(reason);
                 flyout.Items.Add(menuItem);
             }
             report.Flyout = flyout;
