@@ -15,8 +15,7 @@ public sealed class DiskCache {
     private readonly string _dir;
 
     private DiskCache() {
-        string appSupport = Store.AppPlatform.CacheRoot;
-        _dir = Path.Combine(appSupport, "IxneTia", "cache");
+        _dir = Path.Combine(Store.AppPlatform.CacheRoot, "IxneTia", "cache");
         // Creates the folder up front so later writes never fail on a missing directory.
         Directory.CreateDirectory(_dir);
     }

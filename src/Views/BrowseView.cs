@@ -137,8 +137,7 @@ public sealed class BrowseView : GridPage
         row.Children.Add(Ui.Chip(L10nFns.L("全部"), selected == null, () => onPick(null)));
         foreach (var item in items)
         {
-            var value = item;
-            row.Children.Add(Ui.Chip(value, selected == value, () => onPick(value)));
+            row.Children.Add(Ui.Chip(item, selected == item, () => onPick(item)));
         }
         return Row(label, row);
     }

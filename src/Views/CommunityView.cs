@@ -160,13 +160,11 @@ public sealed class MessageView : UserControl
         _tabs.Children.Clear();
         foreach (var (id, label) in new[] { ("notice", L10nFns.L("评论提醒")), ("board", L10nFns.L("站内留言")) })
         {
-            // Takes a copy of the loop value so each chip's handler captures its own tab id.
-            var value = id;
-            _tabs.Children.Add(Ui.Chip(label, _tab == value, () =>
+            _tabs.Children.Add(Ui.Chip(label, _tab == id, () =>
             {
                 // Clicking the tab that is already active does not trigger a reload.
-                if (_tab == value) return;
-                _tab = value;
+                if (_tab == id) return;
+                _tab = id;
                 BuildTabs();
                 _ = LoadAsync();
             }));
@@ -293,11 +291,10 @@ public sealed class CommunityView : UserControl
             var chips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             foreach (var filter in Filters)
             {
-                var value = filter;
-                chips.Children.Add(Ui.Chip(L10nFns.L(value == "" ? "全部" : value), _filter == value, () =>
+                chips.Children.Add(Ui.Chip(L10nFns.L(filter == "" ? "全部" : filter), _filter == filter, () =>
                 {
-                    if (_filter == value) return;
-                    _filter = value;
+                    if (_filter == filter) return;
+                    _filter = filter;
                     _page = 1;
                     _ = LoadAsync();
                 }));

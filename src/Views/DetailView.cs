@@ -169,8 +169,7 @@ public sealed class DetailView : UserControl
         var wrap = new WrapPanel { Orientation = Orientation.Horizontal };
         foreach (var value in shown)
         {
-            var v = value;
-            wrap.Children.Add(new MetaLink(v, () => _onFilter?.Invoke(v, Explain(param), new Dictionary<string, string> { [param] = v })) { Margin = new Thickness(0, 0, 10, 6) });
+            wrap.Children.Add(new MetaLink(value, () => _onFilter?.Invoke(value, Explain(param), new Dictionary<string, string> { [param] = value })) { Margin = new Thickness(0, 0, 10, 6) });
         }
         host.Children.Add(Row(label, wrap));
     }

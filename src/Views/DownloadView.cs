@@ -202,10 +202,9 @@ public sealed class DownloadView : UserControl
                 (DownAction.Bt, L10nFns.L("种子下载"))
             ])
         {
-            var current = action;
-            var button = Ui.Button(title, () => Run(current, title));
+            var button = Ui.Button(title, () => Run(action, title));
             button.MinWidth = 96;
-            _buttons[current] = button;
+            _buttons[action] = button;
             row.Children.Add(button);
         }
 

@@ -987,8 +987,7 @@ public sealed class MainWindow : Window
         // The index is captured when the row is added, so it matches this row's position in
         // _navRows. The Home row added first is always index 0, which GoHome relies on.
         var index = _navRows.Count;
-        var target = item;
-        host.PointerPressed += (_, _) => OnNav(index, target);
+        host.PointerPressed += (_, _) => OnNav(index, item);
         _navRows.Add((host, mark, glyph, label));
         _navList.Children.Add(host);
     }

@@ -536,8 +536,7 @@ public sealed class SignButton : UserControl
     {
         try
         {
-            var status = await ApiClient.Shared.SignStatusAsync();
-            _status = status;
+            _status = await ApiClient.Shared.SignStatusAsync();
             Render();
         }
         catch
