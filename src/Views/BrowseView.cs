@@ -63,7 +63,7 @@ public sealed class BrowseView : GridPage
         // Only reads the cache when nothing is loaded yet, so a later call keeps the options it
         // already has.
         _options ??= await ApiClient.Shared.CachedFilterOptionsAsync();
-        try { _options = (await ApiClient.Shared.FilterOptionsAsync()).Item1; }
+        try { _options = (await ApiClient.Shared.FilterOptionsAsync()).Data; }
         catch { /* keep the cache */ }
     }
 
@@ -77,7 +77,7 @@ public sealed class BrowseView : GridPage
             _subTags = new();
             return;
         }
-        try { _subTags = (await ApiClient.Shared.TagsAsync(_category.Id)).Item1; }
+        try { _subTags = (await ApiClient.Shared.TagsAsync(_category.Id)).Data; }
         catch { _subTags = new(); }
     }
 

@@ -331,7 +331,7 @@ public sealed class DetailView : UserControl
         }
         else
         {
-            var services = string.Join("、", System.Linq.Enumerable.Select(d.PanTypes, t => t.Name));
+            var services = string.Join("、", d.PanTypes.Select(t => t.Name));
             box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("支持 " + services + "。把整段分享文案粘进来就行 —— 网盘、提取码、规格、大小会自动提取；一次可以粘多条。集数、中字、备注想写就写。"), FontSize = 12, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textDim"));
 
             var text = new TextBox
@@ -371,7 +371,7 @@ public sealed class DetailView : UserControl
                         results.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = (it.Ok ? "✓ " : "✗ ") + it.Msg + "  " + it.Url, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.ForegroundProperty, it.Ok ? "accent" : "error"));
                     // Fields are cleared only when at least one link was added. On failure, the
                     // pasted text stays so it can be corrected.
-                    if (r.Added > 0) { text.Text = quality.Text = episode.Text = remark.Text = ""; sub.IsChecked = false; RenderPan((await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new Dictionary<string, string> { ["did"] = d.Did })).Item1); }
+                    if (r.Added > 0) { text.Text = quality.Text = episode.Text = remark.Text = ""; sub.IsChecked = false; RenderPan((await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new Dictionary<string, string> { ["did"] = d.Did })).Data); }
                 }
                 catch (Exception ex) { message.Text = ex.Message; PaletteExtensions.Dyn(message, TextBlock.ForegroundProperty, "error"); }
                 finally { submit.IsEnabled = true; if (submit.Content is TextBlock idle) idle.Text = L10nFns.L("提交"); }

@@ -875,7 +875,7 @@ public sealed class MainWindow : Window
         // 自检直接进播放器
         if (Environment.GetEnvironmentVariable("IXNETIA_PLAY") is { Length: > 0 } playDid)
         {
-            var detail = (await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new() { ["did"] = playDid })).Item1;
+            var detail = (await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new() { ["did"] = playDid })).Data;
             OnPlay(detail.PlayList[0], detail.Title + L10nFns.L(" 第1集"));
             await LoadNavAsync();
             return;
