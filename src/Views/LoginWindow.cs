@@ -81,7 +81,7 @@ public sealed class LoginWindow : Window
             if (e.Key == Key.Escape) Close();
         };
 
-        var forgot = LinkText(L10nFns.L("忘记密码？"), "info", () => Open("https://www.portal.example/user/resetpwd"));
+        var forgot = LinkText(L10nFns.L("忘记密码？"), "info", () => Open(SiteUrl + "user/resetpwd"));
         forgot.HorizontalAlignment = HorizontalAlignment.Right;
         forgot.Margin = new Thickness(0, 0, 0, 14);
 
@@ -124,7 +124,7 @@ public sealed class LoginWindow : Window
                         {
                             new TextBlock { Text = L10nFns.L("还没有账号？"), FontSize = 13 }
                                 .Dyn(TextBlock.ForegroundProperty, "textDim"),
-                            LinkText(L10nFns.L("立即注册"), "accent", () => Open("https://www.portal.example/user/register")),
+                            LinkText(L10nFns.L("立即注册"), "accent", () => Open(SiteUrl + "user/register")),
                         },
                     },
                 },
