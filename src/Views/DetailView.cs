@@ -48,7 +48,7 @@ public sealed class DetailView : UserControl
         _did = did; _onSelect = onSelect; _onFilter = onFilter; _onPlay = onPlay; _onDownload = onDownload;
         _root = new StackPanel { Spacing = 26, Margin = new Thickness(24) };
         Content = new ScrollViewer { Content = _root, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
-        _root.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("加载中…"), Margin = new Thickness(0, 120, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.ForegroundProperty, "textDim"));
+        _root.Children.Add(new TextBlock { Text = L10nFns.L("加载中…"), Margin = new Thickness(0, 120, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "textDim"));
     }
 
     public async Task LoadAsync()
@@ -65,7 +65,7 @@ public sealed class DetailView : UserControl
             // Clears the loading placeholder, or an earlier render when this is a reload, so the
             // error message stands alone.
             _root.Children.Clear();
-            _root.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("加载失败：") + ex.Message, Margin = new Thickness(0, 120, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }, TextBlock.ForegroundProperty, "error"));
+            _root.Children.Add(new TextBlock { Text = L10nFns.L("加载失败：") + ex.Message, Margin = new Thickness(0, 120, 0, 0), HorizontalAlignment = HorizontalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "error"));
         }
     }
 
@@ -98,10 +98,10 @@ public sealed class DetailView : UserControl
         };
 
         var info = new StackPanel { MinHeight = PosterHeight, Spacing = 0 };
-        info.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = d.Title, FontSize = 22,
-            FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "text"));
+        info.Children.Add(new TextBlock { Text = d.Title, FontSize = 22,
+            FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "text"));
         if (!string.IsNullOrEmpty(d.Alias))
-            info.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = d.Alias, FontSize = 13.5, Margin = new Thickness(0, 4, 0, 0) }, TextBlock.ForegroundProperty, "textDim"));
+            info.Children.Add(new TextBlock { Text = d.Alias, FontSize = 13.5, Margin = new Thickness(0, 4, 0, 0) }.Dyn(TextBlock.ForegroundProperty, "textDim"));
 
         AddInfoRow(info, L10nFns.L("类型"), d.Tags, "tag");
         AddInfoRow(info, L10nFns.L("主演"), d.Stars, "star");
@@ -122,7 +122,7 @@ public sealed class DetailView : UserControl
         // A score of 1 or below, or one that doesn't parse, is left out entirely rather than shown
         // as a value.
         if (double.TryParse(d.Score, NumberStyles.Any, CultureInfo.InvariantCulture, out var score) && score > 1)
-            info.Children.Add(Row(L10nFns.L("评分"), PaletteExtensions.Dyn(new TextBlock { Text = score.ToString("0.0"), FontSize = 15, FontWeight = FontWeight.Bold }, TextBlock.ForegroundProperty, "accent")));
+            info.Children.Add(Row(L10nFns.L("评分"), new TextBlock { Text = score.ToString("0.0"), FontSize = 15, FontWeight = FontWeight.Bold }.Dyn(TextBlock.ForegroundProperty, "accent")));
 
         // 各行搬进 Grid，行与行之间用星号行撑开，凑满海报高度
         var children = info.Children.ToList();
@@ -186,7 +186,7 @@ public sealed class DetailView : UserControl
     void AddPlainRow(StackPanel host, string label, string? value)
     {
         if (string.IsNullOrEmpty(value)) return;
-        host.Children.Add(Row(label, PaletteExtensions.Dyn(new TextBlock { Text = value, FontSize = 13.5 }, TextBlock.ForegroundProperty, "textDim")));
+        host.Children.Add(Row(label, new TextBlock { Text = value, FontSize = 13.5 }.Dyn(TextBlock.ForegroundProperty, "textDim")));
     }
 
     static Control Row(string label, Control content)
@@ -194,7 +194,7 @@ public sealed class DetailView : UserControl
         // The label column has a fixed width so labels line up across rows, whatever their
         // content.
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions($"{LabelWidth},*"), MinHeight = InfoRowHeight };
-        var l = PaletteExtensions.Dyn(new TextBlock { Text = label, FontSize = 12, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) }, TextBlock.ForegroundProperty, "textFaint");
+        var l = new TextBlock { Text = label, FontSize = 12, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 0, 0) }.Dyn(TextBlock.ForegroundProperty, "textFaint");
         Grid.SetColumn(l, 0);
         // A left margin already set by the caller is kept. Otherwise the content gets an 8-pixel
         // gap from the label.
@@ -217,18 +217,18 @@ public sealed class DetailView : UserControl
                 panel.Children.Add(new AsyncImage { Url = text, Natural = true, CornerRadius = new CornerRadius(8),
                     HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 10) });
             else
-                panel.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = text, FontSize = 14, LineHeight = 26.6, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textDim"));
+                panel.Children.Add(new TextBlock { Text = text, FontSize = 14, LineHeight = 26.6, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "textDim"));
         }
         // Text that yields no segments still produces a visible placeholder, so the box is never
         // empty.
         if (panel.Children.Count == 0)
-            panel.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("暂无剧情简介"), FontSize = 13.5 }, TextBlock.ForegroundProperty, "textFaint"));
+            panel.Children.Add(new TextBlock { Text = L10nFns.L("暂无剧情简介"), FontSize = 13.5 }.Dyn(TextBlock.ForegroundProperty, "textFaint"));
 
-        return Section(L10nFns.L("剧情简介"), PaletteExtensions.Dyn(PaletteExtensions.Dyn(new Border
+        return Section(L10nFns.L("剧情简介"), new Border
         {
             Padding = new Thickness(22, 20), CornerRadius = new CornerRadius(12),
             BorderThickness = new Thickness(1), Child = panel,
-        }, Border.BackgroundProperty, "surface"), Border.BorderBrushProperty, "border"));
+        }.Dyn(Border.BackgroundProperty, "surface").Dyn(Border.BorderBrushProperty, "border"));
     }
 
     #endregion
@@ -245,9 +245,9 @@ public sealed class DetailView : UserControl
                 Content = new TextBlock { Text = d.PlayList.Count > 1 ? L10nFns.L($"第 {entry.Episode} 集") : L10nFns.L("播放"), FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center },
                 MinWidth = 92, Padding = new Thickness(10, 7), Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1), Cursor = new Cursor(StandardCursorType.Hand),
             };
-            PaletteExtensions.Dyn(btn, Button.BackgroundProperty, "surface2");
-            PaletteExtensions.Dyn(btn, Button.BorderBrushProperty, "border");
-            PaletteExtensions.Dyn(btn, Button.ForegroundProperty, "text");
+            btn.Dyn(Button.BackgroundProperty, "surface2");
+            btn.Dyn(Button.BorderBrushProperty, "border");
+            btn.Dyn(Button.ForegroundProperty, "text");
             // With a single entry, the player title is just the film title. With several, the
             // episode number is appended.
             btn.Click += (_, _) => _onPlay?.Invoke(entry, d.PlayList.Count > 1 ? L10nFns.L($"{d.Title} 第{entry.Episode}集") : d.Title);
@@ -272,7 +272,7 @@ public sealed class DetailView : UserControl
     static Control Section(string title, Control body)
     {
         var box = new StackPanel { Spacing = 10 };
-        box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold }, TextBlock.ForegroundProperty, "text"));
+        box.Children.Add(new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeight.SemiBold }.Dyn(TextBlock.ForegroundProperty, "text"));
         box.Children.Add(body);
         return box;
     }
@@ -285,10 +285,10 @@ public sealed class DetailView : UserControl
         _panList = new StackPanel { Spacing = 10 };
         RenderPan(d);
 
-        var title = PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("网盘资源"), FontSize = 17, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "text");
+        var title = new TextBlock { Text = L10nFns.L("网盘资源"), FontSize = 17, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "text");
         // A count of zero shows nothing, not "0".
-        var count = PaletteExtensions.Dyn(new TextBlock { Text = d.Pan.Count > 0 ? d.Pan.Count.ToString() : "", FontSize = 12, Margin = new Thickness(8, 0, 0, 0), FontFamily = Avalonia.Media.FontFamily.Parse("Consolas, Menlo, DejaVu Sans Mono, monospace"), VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "textFaint");
-        var toggle = PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("我有资源"), FontSize = 12.5, Cursor = new Cursor(StandardCursorType.Hand), VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "accent");
+        var count = new TextBlock { Text = d.Pan.Count > 0 ? d.Pan.Count.ToString() : "", FontSize = 12, Margin = new Thickness(8, 0, 0, 0), FontFamily = Avalonia.Media.FontFamily.Parse("Consolas, Menlo, DejaVu Sans Mono, monospace"), VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "textFaint");
+        var toggle = new TextBlock { Text = L10nFns.L("我有资源"), FontSize = 12.5, Cursor = new Cursor(StandardCursorType.Hand), VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "accent");
         // 表单折叠只是隐藏，不从界面树里移除 —— 里面可能装着已经粘进去、还没提交的分享文案。
         _panFormBox = PanForm(d);
         // The form is hidden by default; only the toggle reveals it.
@@ -307,7 +307,7 @@ public sealed class DetailView : UserControl
         box.Children.Add(header);
         box.Children.Add(_panFormBox);
         if (d.Pan.Count == 0)
-            box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("还没有网友分享网盘资源。你手上要是有，点右上角「我有资源」投一条 —— 所有人都能免费取用。"), FontSize = 13, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textFaint"));
+            box.Children.Add(new TextBlock { Text = L10nFns.L("还没有网友分享网盘资源。你手上要是有，点右上角「我有资源」投一条 —— 所有人都能免费取用。"), FontSize = 13, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "textFaint"));
         box.Children.Add(_panList);
         return box;
     }
@@ -327,12 +327,12 @@ public sealed class DetailView : UserControl
         // next Render.
         if (!AuthStore.Shared.IsLoggedIn)
         {
-            box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("投稿需要先登录；看资源不用登录。"), FontSize = 12, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textDim"));
+            box.Children.Add(new TextBlock { Text = L10nFns.L("投稿需要先登录；看资源不用登录。"), FontSize = 12, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "textDim"));
         }
         else
         {
             var services = string.Join("、", d.PanTypes.Select(t => t.Name));
-            box.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("支持 " + services + "。把整段分享文案粘进来就行 —— 网盘、提取码、规格、大小会自动提取；一次可以粘多条。集数、中字、备注想写就写。"), FontSize = 12, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textDim"));
+            box.Children.Add(new TextBlock { Text = L10nFns.L("支持 " + services + "。把整段分享文案粘进来就行 —— 网盘、提取码、规格、大小会自动提取；一次可以粘多条。集数、中字、备注想写就写。"), FontSize = 12, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "textDim"));
 
             var text = new TextBox
             {
@@ -351,29 +351,29 @@ public sealed class DetailView : UserControl
                 Padding = new Thickness(18, 5), CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(1),
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
-            PaletteExtensions.Dyn(submit, Button.BackgroundProperty, "accentDim");
-            PaletteExtensions.Dyn(submit, Button.BorderBrushProperty, "accent");
-            PaletteExtensions.Dyn(submit, Button.ForegroundProperty, "accent");
+            submit.Dyn(Button.BackgroundProperty, "accentDim");
+            submit.Dyn(Button.BorderBrushProperty, "accent");
+            submit.Dyn(Button.ForegroundProperty, "accent");
             submit.Click += async (_, _) =>
             {
                 var link = (text.Text ?? "").Trim();
                 // Empty input is rejected before the button is disabled, so no request is sent and
                 // nothing needs restoring.
-                if (link.Length == 0) { message.Text = L10nFns.L("请先粘贴分享链接"); PaletteExtensions.Dyn(message, TextBlock.ForegroundProperty, "error"); return; }
+                if (link.Length == 0) { message.Text = L10nFns.L("请先粘贴分享链接"); message.Dyn(TextBlock.ForegroundProperty, "error"); return; }
                 submit.IsEnabled = false; if (submit.Content is TextBlock busy) busy.Text = L10nFns.L("提交中…");
                 message.Text = ""; results.Children.Clear();
                 try
                 {
                     var (msg, r) = await ApiClient.Shared.PanSubmitAsync(d.Did, link, quality.Text ?? "", episode.Text ?? "", sub.IsChecked == true, remark.Text ?? "");
                     message.Text = msg;
-                    PaletteExtensions.Dyn(message, TextBlock.ForegroundProperty, r.Added > 0 ? "accent" : "error");
+                    message.Dyn(TextBlock.ForegroundProperty, r.Added > 0 ? "accent" : "error");
                     foreach (var it in r.Items)
-                        results.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = (it.Ok ? "✓ " : "✗ ") + it.Msg + "  " + it.Url, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis }, TextBlock.ForegroundProperty, it.Ok ? "accent" : "error"));
+                        results.Children.Add(new TextBlock { Text = (it.Ok ? "✓ " : "✗ ") + it.Msg + "  " + it.Url, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis }.Dyn(TextBlock.ForegroundProperty, it.Ok ? "accent" : "error"));
                     // Fields are cleared only when at least one link was added. On failure, the
                     // pasted text stays so it can be corrected.
                     if (r.Added > 0) { text.Text = quality.Text = episode.Text = remark.Text = ""; sub.IsChecked = false; RenderPan((await ApiClient.Shared.GetAsync<ItemDetail>("api/item", new Dictionary<string, string> { ["did"] = d.Did })).Data); }
                 }
-                catch (Exception ex) { message.Text = ex.Message; PaletteExtensions.Dyn(message, TextBlock.ForegroundProperty, "error"); }
+                catch (Exception ex) { message.Text = ex.Message; message.Dyn(TextBlock.ForegroundProperty, "error"); }
                 finally { submit.IsEnabled = true; if (submit.Content is TextBlock idle) idle.Text = L10nFns.L("提交"); }
             };
 
@@ -383,7 +383,7 @@ public sealed class DetailView : UserControl
             actionRow.Children.Add(submit); actionRow.Children.Add(message);
             box.Children.Add(text); box.Children.Add(metaRow); box.Children.Add(remark); box.Children.Add(actionRow); box.Children.Add(results);
         }
-        return PaletteExtensions.Dyn(PaletteExtensions.Dyn(new Border { Padding = new Thickness(14, 12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Child = box }, Border.BackgroundProperty, "surface"), Border.BorderBrushProperty, "border");
+        return new Border { Padding = new Thickness(14, 12), CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1), Child = box }.Dyn(Border.BackgroundProperty, "surface").Dyn(Border.BorderBrushProperty, "border");
     }
 
     #endregion
@@ -396,7 +396,7 @@ public sealed class DetailView : UserControl
         RenderTorrents(d);
 
         var titleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*") };
-        var title = PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("种子信息"), FontSize = 17, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "text");
+        var title = new TextBlock { Text = L10nFns.L("种子信息"), FontSize = 17, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "text");
         Grid.SetColumn(title, 0); titleRow.Children.Add(title);
 
         var sortButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16, VerticalAlignment = VerticalAlignment.Center };
@@ -496,11 +496,11 @@ public sealed class DetailView : UserControl
         foreach (var (key, (box, text, num)) in _resChips)
         {
             var on = key == res;
-            PaletteExtensions.Dyn(box, Border.BorderBrushProperty, on ? "accent" : "border");
-            if (on) PaletteExtensions.Dyn(box, Border.BackgroundProperty, "accentDim"); else box.Background = Brushes.Transparent;
+            box.Dyn(Border.BorderBrushProperty, on ? "accent" : "border");
+            if (on) box.Dyn(Border.BackgroundProperty, "accentDim"); else box.Background = Brushes.Transparent;
             text.FontWeight = on ? FontWeight.SemiBold : FontWeight.Normal;
-            PaletteExtensions.Dyn(text, TextBlock.ForegroundProperty, on ? "accent" : "textDim");
-            PaletteExtensions.Dyn(num, TextBlock.ForegroundProperty, on ? "accent" : "textFaint");
+            text.Dyn(TextBlock.ForegroundProperty, on ? "accent" : "textDim");
+            num.Dyn(TextBlock.ForegroundProperty, on ? "accent" : "textFaint");
         }
     }
 
@@ -510,13 +510,13 @@ public sealed class DetailView : UserControl
 
     Control SortButton(string text, TorrentSort mode)
     {
-        var label = PaletteExtensions.Dyn(new TextBlock { Text = text, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "textFaint");
-        var arrow = PaletteExtensions.Dyn(new TextBlock
+        var label = new TextBlock { Text = text, FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "textFaint");
+        var arrow = new TextBlock
         {
             Text = "▾", FontSize = 10, Width = 16, TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             RenderTransform = new RotateTransform(-90),
-        }, TextBlock.ForegroundProperty, "textFaint");
+        }.Dyn(TextBlock.ForegroundProperty, "textFaint");
         _sortButtons[mode] = (label, arrow);
         var box = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         box.Cursor = new Cursor(StandardCursorType.Hand);
@@ -553,8 +553,8 @@ public sealed class DetailView : UserControl
         {
             var selected = _sortMode == mode;
             text.FontWeight = selected ? FontWeight.SemiBold : FontWeight.Normal;
-            PaletteExtensions.Dyn(text, TextBlock.ForegroundProperty, selected ? "accent" : "textFaint");
-            PaletteExtensions.Dyn(arrow, TextBlock.ForegroundProperty, selected ? "accent" : "textFaint");
+            text.Dyn(TextBlock.ForegroundProperty, selected ? "accent" : "textFaint");
+            arrow.Dyn(TextBlock.ForegroundProperty, selected ? "accent" : "textFaint");
             // The arrow rotation follows the state: -90 points right when unselected, 0 points
             // down when sorted descending or by episode, and 180 points up when sorted ascending.
             var rotation = !selected

@@ -29,7 +29,7 @@ public sealed class SettingsView : UserControl
     {
         var settings = AppSettings.Shared;
         _directory = new TextBlock { FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 1 };
-        _askEverySave = new CheckBox { IsChecked = settings.AskEverySave, Content = PaletteExtensions.Dyn(new TextBlock { Text = L10nFns.L("每次下载都询问保存位置"), FontSize = 12.5 }, TextBlock.ForegroundProperty, "textDim"), Cursor = new Cursor(StandardCursorType.Hand) };
+        _askEverySave = new CheckBox { IsChecked = settings.AskEverySave, Content = new TextBlock { Text = L10nFns.L("每次下载都询问保存位置"), FontSize = 12.5 }.Dyn(TextBlock.ForegroundProperty, "textDim"), Cursor = new Cursor(StandardCursorType.Hand) };
         // A null IsChecked state is ignored; only a definite true or false is written and saved.
         _askEverySave.IsCheckedChanged += (_, _) => { if (_askEverySave.IsChecked is { } value) { AppSettings.Shared.AskEverySave = value; AppSettings.Shared.Save(); } };
         var choose = Ui.Button(L10nFns.L("选择…"), () => _ = PickDirectoryAsync());
@@ -53,17 +53,17 @@ public sealed class SettingsView : UserControl
         path.Children.Add(choose);
         path.Children.Add(_reset);
 
-        _cacheSize = PaletteExtensions.Dyn(new TextBlock { FontSize = 12.5, FontFamily = FontFamily.Parse("Consolas, Menlo, monospace"), VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "text");
-        _cleared = PaletteExtensions.Dyn(new TextBlock { FontSize = 11.5, IsVisible = false }, TextBlock.ForegroundProperty, "accent");
+        _cacheSize = new TextBlock { FontSize = 12.5, FontFamily = FontFamily.Parse("Consolas, Menlo, monospace"), VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "text");
+        _cleared = new TextBlock { FontSize = 11.5, IsVisible = false }.Dyn(TextBlock.ForegroundProperty, "accent");
         _updateMessage = new TextBlock { FontSize = 11.5, IsVisible = false, TextWrapping = TextWrapping.Wrap };
         _checkUpdate = Ui.Button(L10nFns.L("检查更新"), () => _ = CheckUpdateAsync());
         var versionRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        var versionLabel = PaletteExtensions.Dyn(new TextBlock { Text = $"{UpdateService.CurrentVersion}（build {UpdateService.CurrentBuild}）", FontSize = 12.5, FontFamily = FontFamily.Parse("Consolas, Menlo, monospace"), VerticalAlignment = VerticalAlignment.Center }, TextBlock.ForegroundProperty, "text");
+        var versionLabel = new TextBlock { Text = $"{UpdateService.CurrentVersion}（build {UpdateService.CurrentBuild}）", FontSize = 12.5, FontFamily = FontFamily.Parse("Consolas, Menlo, monospace"), VerticalAlignment = VerticalAlignment.Center }.Dyn(TextBlock.ForegroundProperty, "text");
         Grid.SetColumn(versionLabel, 0);
         Grid.SetColumn(_checkUpdate, 1);
         versionRow.Children.Add(versionLabel);
         versionRow.Children.Add(_checkUpdate);
-        var disclaimer = PaletteExtensions.Dyn(new TextBlock
+        var disclaimer = new TextBlock
         {
             Text = L10nFns.L($"Copyright © 2014-{DateTime.Now.Year} www.seeddock.example All Rights Reserved. SeedDock 版权所有。\n\n") +
                    L10nFns.L("SeedDock 提供的 BT 文件均来源于互联网搜索引擎抓取，只供网友学习交流、技术提升使用。") +
@@ -71,7 +71,7 @@ public sealed class SettingsView : UserControl
                    L10nFns.L("任何版权问题请联系原资源发布商！\n\n") +
                    L10nFns.L("如有任何问题请联系邮箱：contact@seeddock.example"),
             FontSize = 13, LineHeight = 24, TextWrapping = TextWrapping.Wrap,
-        }, TextBlock.ForegroundProperty, "textDim");
+        }.Dyn(TextBlock.ForegroundProperty, "textDim");
         var clear = Ui.Button(L10nFns.L("清除缓存"), () => _ = ClearAsync());
         var cacheRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetColumn(_cacheSize, 0);
@@ -122,7 +122,7 @@ public sealed class SettingsView : UserControl
     {
         var custom = AppSettings.Shared.TorrentDirectory;
         _directory.Text = string.IsNullOrEmpty(custom) ? AppSettings.Shared.DefaultTorrentDirectory + L10nFns.L("（默认）") : custom;
-        PaletteExtensions.Dyn(_directory, TextBlock.ForegroundProperty, string.IsNullOrEmpty(custom) ? "textFaint" : "text");
+        _directory.Dyn(TextBlock.ForegroundProperty, string.IsNullOrEmpty(custom) ? "textFaint" : "text");
         _reset.IsVisible = !string.IsNullOrEmpty(custom);
         _askEverySave.IsEnabled = !string.IsNullOrEmpty(custom);
     }
@@ -205,7 +205,7 @@ public sealed class SettingsView : UserControl
     {
         _updateMessage.Text = text;
         _updateMessage.IsVisible = true;
-        PaletteExtensions.Dyn(_updateMessage, TextBlock.ForegroundProperty, error ? "error" : "textDim");
+        _updateMessage.Dyn(TextBlock.ForegroundProperty, error ? "error" : "textDim");
     }
 
     private async Task RefreshSizeAsync()
@@ -229,10 +229,10 @@ public sealed class SettingsView : UserControl
     }
 
     private static Control Label(string text) =>
-        PaletteExtensions.Dyn(new TextBlock { Text = text, FontSize = 12, FontWeight = FontWeight.SemiBold }, TextBlock.ForegroundProperty, "textFaint");
+        new TextBlock { Text = text, FontSize = 12, FontWeight = FontWeight.SemiBold }.Dyn(TextBlock.ForegroundProperty, "textFaint");
 
     private static Control Hint(string text) =>
-        PaletteExtensions.Dyn(new TextBlock { Text = text, FontSize = 11.5, TextWrapping = TextWrapping.Wrap }, TextBlock.ForegroundProperty, "textDim");
+        new TextBlock { Text = text, FontSize = 11.5, TextWrapping = TextWrapping.Wrap }.Dyn(TextBlock.ForegroundProperty, "textDim");
 
     /// <summary>
     /// Wraps a body in a titled, rounded, bordered card whose colours follow the palette keys.
@@ -240,8 +240,8 @@ public sealed class SettingsView : UserControl
     private static Control Card(string title, Control body)
     {
         var stack = new StackPanel { Spacing = 10 };
-        stack.Children.Add(PaletteExtensions.Dyn(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeight.SemiBold }, TextBlock.ForegroundProperty, "text"));
-        stack.Children.Add(PaletteExtensions.Dyn(PaletteExtensions.Dyn(new Border { Padding = new Thickness(18), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Child = body }, Border.BackgroundProperty, "surface"), Border.BorderBrushProperty, "borderSoft"));
+        stack.Children.Add(new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeight.SemiBold }.Dyn(TextBlock.ForegroundProperty, "text"));
+        stack.Children.Add(new Border { Padding = new Thickness(18), CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), Child = body }.Dyn(Border.BackgroundProperty, "surface").Dyn(Border.BorderBrushProperty, "borderSoft"));
         return stack;
     }
 }
